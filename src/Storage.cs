@@ -55,6 +55,49 @@ internal class Storage
 
 	// Methods for saving settings.
 
+	public static void SaveSettings(System.String savePath,
+							  Dictionary<int, AudioDevice> associations,
+							  Dictionary<int, float> volumes,
+							  SidetoneDevice sidetone,
+							  Dictionary<string, float> extraValues)
+	{
+		XmlWriterSettings settings = new XmlWriterSettings();
+		settings.Indent = true;
+		using (XmlWriter writer = XmlWriter.Create(savePath, settings))
+		{
+			WriteXmlHeader(writer);
+			writer.WriteStartElement("Devices");
+			foreach (KeyValuePair<int, AudioDevice> association in associations)
+			{
+				AudioDevice audioDevice = association.Value;
+				writer.WriteStartElement(((StudyAudioDevice)association.Key).ToString());
+				writer.WriteElementString("DeviceName", audioDevice.DeviceName);
+				writer.WriteElementString("FullName", audioDevice.FullName);
+				writer.WriteElementString("LineName", audioDevice.LineName);
+				writer.WriteElementString("Type", ((int)audioDevice.Type).ToString(CultureInfo.InvariantCulture));
+				writer.WriteElementString("HardWareID", audioDevice.HardwareId);
+				if (volumes.ContainsKey(association.Key))
+					writer.WriteElementString("Volume", volumes[association.Key].ToString("R", CultureInfo.InvariantCulture));
+				writer.WriteEndElement();
+			}
+			writer.WriteStartElement("Sidetone");
+			writer.WriteElementString("Muted", sidetone.IsMuted ? "1" : "0");
+			writer.WriteElementString("Volume", sidetone.Volume.ToString("R", CultureInfo.InvariantCulture));
+			writer.WriteEndElement();
+			writer.WriteEndElement();
+			writer.WriteStartElement("Extras");
+			foreach (KeyValuePair<string, float> extra in extraValues)
+			{
+				writer.WriteStartElement("Property");
+				writer.WriteElementString("Key", extra.Key);
+				writer.WriteElementString("Value", extra.Value.ToString("R", CultureInfo.InvariantCulture));
+				writer.WriteEndElement();
+			}
+			writer.WriteEndElement();
+			WriteXmlFooter(writer);
+		}
+	}
+
 	private static void WriteXmlHeader(XmlWriter writer)
 	{
 		writer.WriteStartElement("Mixer");
