@@ -13,11 +13,9 @@ namespace System.Management
 	{
 		public ManagementScope(string path)
 		{
-			this.Path = path;
 			this.Options = new ConnectionOptions();
 		}
 
-		public string Path;
 		public ConnectionOptions Options;
 	}
 
