@@ -120,6 +120,14 @@ namespace MixerControl.Tests
 			Assert.Equal(StudyAudioDevice.Microphone, volumeChange.Device);
 			Assert.Equal(0.7f, volumeChange.Volume);
 			Assert.Equal(0.6f, sidetoneChange.Volume);
+
+			// disposed while the check runs: the check reads no more from the released mixer
+			int changes = 0;
+			mixer.VolumeChanged += (sender, e) => { changes++; mixer.Dispose(); };
+			speakers.Volume = 0.5f;
+			WaitFor(() => changes > 0);
+			Thread.Sleep(200);
+			Assert.Equal(1, changes);
 		}
 
 		[Fact]

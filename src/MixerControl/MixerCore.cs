@@ -47,9 +47,13 @@ namespace MixerControl
 			}
 			audioEventTimer.Dispose();
 			StopReceivingSoundDeviceEvents();
-			if (volumeMixer != null)
-				IVolumeMixer.Release(volumeMixer);
-			volumeMixer = null;
+			// a timer callback that is still running uses the native mixer only under sync, while it is there
+			lock(sync)
+			{
+				if (volumeMixer != null)
+					IVolumeMixer.Release(volumeMixer);
+				volumeMixer = null;
+			}
 		}
 
 		#endregion
@@ -112,7 +116,7 @@ namespace MixerControl
 			return volume;
 		}
 
-		private void ResetVolumes()
+		private unsafe void ResetVolumes()
 		{
 			List<KeyValuePair<int, float>> stored;
 			lock(sync)
@@ -123,7 +127,12 @@ namespace MixerControl
 			{
 				try
 				{
-					SetVolume((StudyAudioDevice)volume.Key, volume.Value, false);
+					lock(sync)
+					{
+						if (volumeMixer == null)
+							return;
+						SetVolume((StudyAudioDevice)volume.Key, volume.Value, false);
+					}
 				}
 				catch (Exception e)
 				{
@@ -133,7 +142,7 @@ namespace MixerControl
 		}
 
 		// volumeCheckTimer: raises VolumeChanged and SidetoneChanged for changes made behind the mixer's back
-		private void CheckVolumes(object state)
+		private unsafe void CheckVolumes(object state)
 		{
 			List<int> studies;
 			lock(sync)
@@ -144,7 +153,13 @@ namespace MixerControl
 			{
 				try
 				{
-					float volume = GetVolume((StudyAudioDevice)study);
+					float volume;
+					lock(sync)
+					{
+						if (volumeMixer == null)
+							return;
+						volume = GetVolume((StudyAudioDevice)study);
+					}
 					float lastVolume;
 					if (oldVolumes.TryGetValue(study, out lastVolume) && lastVolume != volume && volumeChanged != null)
 						volumeChanged(this, new VolumeChangedEventArgs((StudyAudioDevice)study, volume));
@@ -157,7 +172,13 @@ namespace MixerControl
 			}
 			if (isSidetoneSupported)
 			{
-				SidetoneDevice sidetone = GetSidetone();
+				SidetoneDevice sidetone;
+				lock(sync)
+				{
+					if (volumeMixer == null)
+						return;
+					sidetone = GetSidetone();
+				}
 				if (sidetone.IsMuted != oldIsMuted || sidetone.Volume != oldVolume)
 				{
 					oldIsMuted = sidetone.IsMuted;
@@ -240,7 +261,12 @@ namespace MixerControl
 
 		private unsafe void UpdateUSBDHeadsetDriver()
 		{
-			this.isSidetoneSupported = volumeMixer->IsSidetoneSupported();
+			lock(sync)
+			{
+				if (volumeMixer == null)
+					return;
+				this.isSidetoneSupported = volumeMixer->IsSidetoneSupported();
+			}
 			LoggerClient.Log.LogInformation(CATEGORY, "UpdateUSBDHeadsetDriver: sidetone supported: " + this.isSidetoneSupported);
 		}
 
