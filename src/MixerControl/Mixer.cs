@@ -221,13 +221,12 @@ namespace MixerControl
 			if (this.storagevalues != null)
 			{
 				if (!storagevalues.ContainsKey(name) 
-					|| ((float)storagevalues[name]) != value)
+					|| storagevalues[name] != value)
 				{
 					storagevalues[name] = value;
 					if(this.StorageValueChanged != null)
 					{
-						ValueChangedEventArgs pEvent = new ValueChangedEventArgs(name, value);
-						this.StorageValueChanged(this, pEvent);
+						this.StorageValueChanged(this, new ValueChangedEventArgs(name, value));
 					}
 				}
 			}
@@ -241,7 +240,7 @@ namespace MixerControl
 		{
 			if (this.storagevalues != null && this.storagevalues.ContainsKey(name))
 			{
-				value = (float)this.storagevalues[name];
+				value = this.storagevalues[name];
 				return true;
 			}
 			return false;
@@ -354,9 +353,6 @@ namespace MixerControl
 			ManagementScope deviceScope = null;
 			ManagementEventWatcher deviceEventWatcher = null;
 
-			Exception ex1 = null;
-			Exception ex2 = null;
-
 			if (this.managementEventWatcher != null)
 			{
 				LoggerClient.Log.LogInformation(CATEGORY, "Object is already receiving sound device events. Returning...");
@@ -379,10 +375,9 @@ namespace MixerControl
 				this.managementEventWatcher = deviceEventWatcher;
 				LoggerClient.Log.LogInformation(CATEGORY, "ManagementEventWatcher set.");
 			}
-			catch (Exception iOperationFailureException)
+			catch (Exception e)
 			{
-				ex1 = iOperationFailureException;
-				LoggerClient.Log.LogError(CATEGORY, ex1.ToString());
+				LoggerClient.Log.LogError(CATEGORY, e.ToString());
 			}
 			try
 			{
@@ -394,10 +389,9 @@ namespace MixerControl
 				this.managementEventWatcher.Start();
 				LoggerClient.Log.LogInformation(CATEGORY, "USB event handling started.");
 			}
-			catch (Exception eventSetupexceptions)
+			catch (Exception e)
 			{
-				ex2 = eventSetupexceptions;
-				LoggerClient.Log.LogError(CATEGORY, ex2.ToString());
+				LoggerClient.Log.LogError(CATEGORY, e.ToString());
 				if (deviceEventWatcher != null)
 					deviceEventWatcher.Stop();
 		   }
@@ -411,7 +405,6 @@ namespace MixerControl
 
 		public void StopReceivingSoundDeviceEvents()
 		{
-			Exception ex = null;
 			try
 			{
 				LoggerClient.Log.LogInformation(CATEGORY, "Disabling device event handling...");
@@ -431,8 +424,7 @@ namespace MixerControl
 			}
 			catch (Exception e)
 			{
-				ex = e;
-				LoggerClient.Log.LogError(CATEGORY, ex.ToString());
+				LoggerClient.Log.LogError(CATEGORY, e.ToString());
 			}
 		}
 		#endregion
