@@ -209,7 +209,7 @@ internal class Storage
 	private static void ReadDeviceProperties(XmlReader reader, 
 											 IDictionary<int, AudioDevice> associations,
 											 IDictionary<int, float> volumes, 
-											 StudyAudioDevice pCaptureDevice)
+											 StudyAudioDevice study)
 	{
 		try
 		{
@@ -224,14 +224,14 @@ internal class Storage
 				audioDevice.Type = (DeviceType)int.Parse(reader.ReadString());
 			else
 				audioDevice.Type = DeviceType.Playback;
-			associations[(int)pCaptureDevice] = audioDevice;
+			associations[(int)study] = audioDevice;
 			if (reader.ReadToNextSibling("HardWareID")) 
 				audioDevice.HardwareId = reader.ReadString();
 			if (reader.ReadToNextSibling("Volume"))
 			{
 				float volume = DEFAULT_VOLUME;
 				volume = float.Parse(reader.ReadString(), CultureInfo.InvariantCulture);
-				volumes[(int)pCaptureDevice] = volume;
+				volumes[(int)study] = volume;
 			}
 		}
 		finally
@@ -248,7 +248,7 @@ internal class Storage
 		{
 			if (reader.ReadToDescendant("Muted"))
 			{
-				sidetone.IsMuted = (int.Parse(reader.ReadString()) == 1) ? true : false ;
+				sidetone.IsMuted = int.Parse(reader.ReadString()) == 1;
 			}
 			else
 				sidetone.IsMuted = true;

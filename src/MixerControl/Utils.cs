@@ -18,13 +18,12 @@ namespace MixerControl
 	{
 		public AudioDevice()
 		{
-			string empty = "";
-			this.FullName = empty;
-			this.DeviceName = empty;
-			this.LineName = empty;
+			this.FullName = "";
+			this.DeviceName = "";
+			this.LineName = "";
 			this.Type = DeviceType.Playback;
 			this.IsDefault = false;
-			this.HardwareId = empty;
+			this.HardwareId = "";
 		}
 
 		public string FullName;
